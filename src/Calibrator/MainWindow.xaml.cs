@@ -1,4 +1,3 @@
-using Calibrator.Models.Database;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using OxyPlot;

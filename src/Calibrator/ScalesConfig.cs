@@ -67,7 +67,7 @@ namespace Calibrator
         /// Returns false and leaves the current scalesConfig unchanged when the file is missing or
         /// the JSON cannot be parsed. Listeners are notified only after a successful load.
         /// </summary>
-        public static bool Load(ScalesConfigLoader.ScalesConfig config)
+        public static bool Load(ScalesConfigLoader.ScalesConfig config = null)
         {
             if (config == null)
             {

@@ -28,7 +28,8 @@ public class UDPClient
     {
         udpClient = new UdpClient(port);
         // solution to exception when the UDP port is not opened yet
-        udpClient.Client.IOControl((IOControlCode)SIO_UDP_CONNRESET, new byte[] { 0, 0, 0, 0 }, null);
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            udpClient.Client.IOControl((IOControlCode)SIO_UDP_CONNRESET, new byte[] { 0, 0, 0, 0 }, null);
         udpClient.EnableBroadcast = true;
         this.port = GetLocalPort();
 

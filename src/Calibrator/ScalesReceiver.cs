@@ -340,7 +340,7 @@ namespace Calibrator
                 vol = vol + (1 / (double)(t0 + 273.15));
                 vol = 1 / vol;
                 vol = vol - 273.15;
-                if (vol != Double.NaN)
+                if (!Double.IsNaN(vol))
                 {
                     return (float)Math.Floor(vol * 10) / 10; //Round temp
                 }

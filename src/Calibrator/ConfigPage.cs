@@ -140,7 +140,7 @@ namespace Calibrator
 
                     TextBlock SideId = FindElementByName<TextBlock>(DeviceGrid, "SideId");
 
-                        if (SideId != null) SideId.Text = SideId.Text.Replace("{side}", device_i % 2 == 0 ? "Четная" : "Нечетная");
+                        if (SideId != null) SideId.Text = SideId.Text.Replace("{side}", device_i % 2 == 0 ? "Нечетная" : "Четная");
 
                         StackPanel SideHeaderLeft = FindElementByName<StackPanel>(DeviceGrid, "SideHeaderLeft");
                         if (SideHeaderLeft != null)

@@ -263,15 +263,15 @@ namespace Calibrator
                             // Duration makes the gap positive even if a timestamp lies in the
                             // future.
                             shiftTime = shiftTime.Duration();
-                            int activeShiftSeconds = shiftTime.Seconds;
+                            int activeShiftSeconds = (int)shiftTime.TotalSeconds;
 
                             shiftTime = DateTime.Now - deviceDiagnostic.lastPingAttemp;
                             shiftTime = shiftTime.Duration();
-                            int pingShiftSeconds = shiftTime.Seconds;
+                            int pingShiftSeconds = (int)shiftTime.TotalSeconds;
 
                             shiftTime = DateTime.Now - deviceDiagnostic.lastHttpAttemp;
                             shiftTime = shiftTime.Duration();
-                            int httpShiftSeconds = shiftTime.Seconds;
+                            int httpShiftSeconds = (int)shiftTime.TotalSeconds;
 
                             diagnosticText.Text += "Линия " + line_id.ToString() + ", ГПУ  " + deviceDiagnostic.id.ToString() + " (" + deviceDiagnostic.host + ":" + deviceDiagnostic.port.ToString() + "): ";
                             description[gpu_num].Text = deviceDiagnostic.host + ":" + deviceDiagnostic.port.ToString();
@@ -327,7 +327,7 @@ namespace Calibrator
                                 diagnosticText.Text += "\t";
                                 shiftTime = DateTime.Now - sensor.lastActive;
                                 shiftTime = shiftTime.Duration();
-                                int sensorActiveShiftSeconds = shiftTime.Seconds;
+                                int sensorActiveShiftSeconds = (int)shiftTime.TotalSeconds;
 
                                 if (sensor.enabled)
                                 {
@@ -413,9 +413,17 @@ namespace Calibrator
             {
                 foreach (var deviceDiagnostic in lineDiagnostic.devices)
                 {
-                    // Send can throw on a host it cannot resolve, and this handler has no try
-                    // block around it.
-                    PingReply reply = ping.Send(deviceDiagnostic.host, 1000);
+                    // An empty or unresolvable host makes Send throw; that counts as a failed ping.
+                    PingReply reply;
+                    try
+                    {
+                        reply = ping.Send(deviceDiagnostic.host, 1000);
+                    }
+                    catch (Exception)
+                    {
+                        UpdateDevicePing(deviceDiagnostic.port, false);
+                        continue;
+                    }
                     UpdateDevicePing(deviceDiagnostic.port, reply.Status == IPStatus.Success);
 
                 }

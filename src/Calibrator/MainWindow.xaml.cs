@@ -82,6 +82,8 @@ namespace Calibrator
         /// </summary>
         private void Window_Initialized(object sender, EventArgs e)
         {
+            Splash splash = new Splash();
+            splash.Show();
             Application.Current.Exit += new ExitEventHandler(Application_ApplicationExit);
 
             {
@@ -157,6 +159,7 @@ namespace Calibrator
             });
 
             k.Start();
+            splash.Close();
         }
 
         /// <summary>

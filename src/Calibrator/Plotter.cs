@@ -1,4 +1,5 @@
 using OxyPlot;
+using OxyPlot.Axes;
 using OxyPlot.Series;
 using System;
 using System.Collections.Generic;
@@ -95,6 +96,9 @@ namespace Calibrator
         {
             CurrentDevice = _device;
             MyModel = _model;
+            // Axes[0] is the time axis and Axes[1] the ADC axis.
+            MyModel.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom });
+            MyModel.Axes.Add(new LinearAxis { Position = AxisPosition.Left });
             collectedData = new List<List<int>>();
             for (ushort gr = 0; gr < 4; gr++)
             {

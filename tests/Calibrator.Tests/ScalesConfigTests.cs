@@ -55,6 +55,19 @@ namespace Calibrator.Tests
         }
 
         [Fact]
+        public void CopySharesNothingWithTheSource()
+        {
+            LoadShipped();
+            var source = ScalesConfigLoader.scalesConfig;
+            var copy = ScalesConfigLoader.Copy(source);
+            copy.lines[0].devices.odd.sensors[0].coeff = 2;
+
+            Assert.Equal(7127, copy.lines[0].devices.odd.port);
+            Assert.Equal(1, source.lines[0].devices.odd.sensors[0].coeff);
+            Assert.Null(ScalesConfigLoader.Copy(null));
+        }
+
+        [Fact]
         public void MalformedFileKeepsTheCurrentConfig()
         {
             LoadShipped();

@@ -177,7 +177,9 @@ namespace Calibrator
 
             rsaDeformatter.SetHashAlgorithm("SHA256");
 
-            if (rsaDeformatter.VerifySignature(hash, signedHash))
+            // The certificate comes with the signature, so it counts only when it chains to a
+            // root that this machine trusts.
+            if (certificatePublicKey.Verify() && rsaDeformatter.VerifySignature(hash, signedHash))
             {
                 res = true;
                 Console.WriteLine("The signature is valid.");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using MySqlConnector;
 
 public static class DB
@@ -55,7 +56,7 @@ public static class DB
         return res;
     }
 
-    public static async void QueryAsync(string query)
+    public static async Task QueryAsync(string query)
     {
         MySqlConnection connection;
 

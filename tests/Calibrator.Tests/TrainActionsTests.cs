@@ -57,7 +57,7 @@ namespace Calibrator.Tests
         }
 
         [Fact]
-        public void UnreachableServerGivesEmptyListAndLogs()
+        public async System.Threading.Tasks.Task UnreachableServerGivesEmptyListAndLogs()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -71,6 +71,8 @@ namespace Calibrator.Tests
                 DB.Init("localhost", closedPort, "root", "", "train");
                 Assert.Empty(TrainActions.LoadTrainsList());
                 Assert.Contains(messages, m => m.StartsWith("Database connection failed"));
+                // The caller of the asynchronous statement sees it fail.
+                await Assert.ThrowsAnyAsync<MySqlException>(() => DB.QueryAsync("SELECT 1"));
             }
             finally
             {

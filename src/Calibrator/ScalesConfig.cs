@@ -95,6 +95,9 @@ namespace Calibrator
                 Log.Show("ScalesConfigStruct deserialize error: " + eee.ToString());
                 return false;
             }
+            // An empty file or a JSON null parses to no configuration at all.
+            if (config == null)
+                return false;
             // Listeners receive the newly loaded object, not the argument that was passed in.
             ScalesConfigLoader.scalesConfig = config;
 

@@ -76,6 +76,13 @@ namespace Calibrator.Tests
 
             Assert.False(ScalesConfigLoader.Load());
             Assert.Same(before, ScalesConfigLoader.scalesConfig);
+
+            foreach (string empty in new[] { "", "null" })
+            {
+                File.WriteAllText(DefaultName, empty);
+                Assert.False(ScalesConfigLoader.Load());
+                Assert.Same(before, ScalesConfigLoader.scalesConfig);
+            }
         }
     }
 }

@@ -29,22 +29,22 @@ namespace Calibrator
                     freee[i, 0] -= freee[k, 0] * multipl;
                 }
             }
-            int count = 1;
             double[] x = new double[n];
-            // x is filled from the last unknown backwards: x[0] holds the solution for row n-1.
+            // x is filled from the last unknown backwards: x[0] holds the solution for row n-1,
+            // so unknown k is x[n - 1 - k].
             x[0] = freee[n - 1, 0] / matrixx[n - 1, m - 1];
             for (int i = 1, j = n - 2; i < n && j >= 0; i++, j--)
             {
+                x[i] = freee[j, 0];
                 for (int k = n - 1; k != j; k--)
                 {
-                    x[i] = (freee[j, 0] + (matrixx[j, k] * -1) * x[i - count]) / matrixx[j, j];
-                    count++;
+                    x[i] += (matrixx[j, k] * -1) * x[n - 1 - k];
                 }
-                count = 1;
+                x[i] /= matrixx[j, j];
             }
             for (int i = n-1; i >= 0; i--)
             {
-                Console.WriteLine($"x{i} = {x[i]}");
+                Console.WriteLine($"x{n - 1 - i} = {x[i]}");
             }
         }
 

@@ -35,8 +35,7 @@ namespace Calibrator
         bool reciever_message_type=true;//Normal stream =true (такой у нас есть);  alternative-fast=false (такой я не видел) 
 
         /// <summary>
-        /// A value of -1 means no fast-format header has been seen yet, so the first message counts
-        /// no loss.
+        /// A value of -1 means no header has been seen yet, so the first message counts no loss.
         /// </summary>
         int prevDataHeader = -1;
 
@@ -135,9 +134,11 @@ namespace Calibrator
                     datas.Add(msg);
                     pos += 12; //next portion
                     Counter++;
-                    // Compares the low byte of the running count with the sender's 8-bit header.
-                    // Both wrap at 256.
-                    LostPkt += (uint)((Counter % 256) - msg.Header);
+                    // Adds the headers skipped since the previous message. The sender's 8-bit
+                    // header wraps at 256, so headers 255 then 2 add 2.
+                    if (prevDataHeader >= 0)
+                        LostPkt += (byte)(msg.Header - prevDataHeader - 1);
+                    prevDataHeader = msg.Header;
                 }
                 else
                 {

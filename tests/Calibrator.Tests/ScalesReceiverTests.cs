@@ -77,6 +77,21 @@ namespace Calibrator.Tests
         }
 
         [Fact]
+        public void LostPacketsAreTheHeadersSkipped()
+        {
+            ushort port = ScalesConfigLoader.PORT_BASE + 6;
+            // The sender's header starts anywhere and wraps at 256; here 0 and 1 never arrive.
+            byte[] stream = Normal(254, 500, 1000, 0, 0, 0)
+                .Concat(Normal(255, 500, 1000, 0, 0, 0))
+                .Concat(Normal(2, 500, 1000, 0, 0, 0)).ToArray();
+            var receiver = new ScalesReceiver(port, true);
+            using var sender = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            Receive(receiver, 3, () => sender.Send(stream, stream.Length, "127.0.0.1", port));
+
+            Assert.Equal(2u, receiver.GetLostPktCount());
+        }
+
+        [Fact]
         public void FastMessageSkipsBadChecksumAndUsesOwnPort()
         {
             ushort port = ScalesConfigLoader.PORT_BASE + 5;

@@ -52,14 +52,6 @@ namespace Calibrator
                     sensorTemplate = (Grid)(win as MainWindow).FindResource("SensorSettingsTemplate");
                     break;
                 }
-            // Templates are kept as XAML strings so that XamlReader.Load can build a new,
-            // independent element tree for each line, device and sensor. A single element instance
-            // can have only one parent, so it could not be reused.
-            LineSettingsTemplateXaml = XamlWriter.Save(lineTemplate);
-            DeviceSettingsTemplateXaml = XamlWriter.Save(deviceTemplate);
-            SideHeaderTemplateRightXaml = XamlWriter.Save(sideRightTemplate);
-            SideHeaderTemplateLeftXaml = XamlWriter.Save(sideLeftTemplate);
-            SensorSettingsTemplateXaml = XamlWriter.Save(sensorTemplate);
 
             if (ConfigEditorContent == null)
             {
@@ -72,6 +64,14 @@ namespace Calibrator
                 Log.Show("LineSettingsTemplate not found in resources");
                 return;
             }
+            // Templates are kept as XAML strings so that XamlReader.Load can build a new,
+            // independent element tree for each line, device and sensor. A single element instance
+            // can have only one parent, so it could not be reused.
+            LineSettingsTemplateXaml = XamlWriter.Save(lineTemplate);
+            DeviceSettingsTemplateXaml = XamlWriter.Save(deviceTemplate);
+            SideHeaderTemplateRightXaml = XamlWriter.Save(sideRightTemplate);
+            SideHeaderTemplateLeftXaml = XamlWriter.Save(sideLeftTemplate);
+            SensorSettingsTemplateXaml = XamlWriter.Save(sensorTemplate);
             // The whole editor is rebuilt from scratch, including after a delete, so old line
             // panels must go first.
             ConfigEditorContent.Children.Clear();

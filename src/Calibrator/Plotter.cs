@@ -181,10 +181,10 @@ namespace Calibrator
 
 
 
-            // Time in seconds since the first sample. At 100 Hz, counter 5025 gives 50.25;
-            // firstInterval truncates that to 50, so x starts at 0.25.
+            // Time in seconds since the selected device's first sample. At 100 Hz, counter 5025
+            // gives 50.25; firstInterval truncates that to 50, so x starts at 0.25.
             interval = (float)scalesData.counter / freq;
-            if(firstInterval == 0)
+            if(firstInterval == 0 && (CurrentDevice != null) && (CurrentDevice.id == Imei))
             {
                 firstInterval = (long)interval;
             }
@@ -208,7 +208,13 @@ namespace Calibrator
                 int data_orig = ((int[])scalesData.data.GetType().GetField("w" + gr.ToString())?.GetValue(scalesData.data))[0];
                 Diagnostic.UpdateSensorDataValid(id, gr, data_orig);
 
-                if (spline_plot)
+                // Other devices' samples only feed the diagnostics below, and stay out of the
+                // averaging and the redraw timing of the selected device.
+                if ((CurrentDevice == null) || (CurrentDevice.id != Imei))
+                {
+                    data_new[gr] = data_orig / data_decimation * data_decimation;
+                }
+                else if (spline_plot)
                 {
                     // Averaging runs on values already divided by 10. For example, 1234 becomes
                     // 123, and a mean of 123 is shown as 1230.

@@ -237,6 +237,9 @@ namespace Calibrator
 
         private void SavePlotAs(object sender, RoutedEventArgs e)
         {
+            // Nothing to save before a device has been selected.
+            if (pltr == null) return;
+
             var saveFileDialog = new SaveFileDialog();
             saveFileDialog.Filter = "png files (*.png)|*.png";
             saveFileDialog.FilterIndex = 2;
@@ -699,12 +702,12 @@ namespace Calibrator
 
         private void Spline_Checked(object sender, RoutedEventArgs e)
         {
-            pltr.spline_plot = (sender as CheckBox).IsChecked.Value;
+            if (pltr != null) pltr.spline_plot = (sender as CheckBox).IsChecked.Value;
         }
 
         private void xShift_Checked(object sender, RoutedEventArgs e)
         {
-            pltr.xShift = (sender as CheckBox).IsChecked.Value;
+            if (pltr != null) pltr.xShift = (sender as CheckBox).IsChecked.Value;
         }
 
         private void btnSignConf_Click(object sender, RoutedEventArgs e)

@@ -23,7 +23,8 @@ public static class Log
         Console.WriteLine(log);
 
         var path = Path.GetDirectoryName(logfile);
-        if (!Directory.Exists(path))
+        // A bare file name has no directory part to create; the message is written either way.
+        if (!string.IsNullOrEmpty(path) && !Directory.Exists(path))
         {
             try
             {
@@ -31,7 +32,6 @@ public static class Log
             }
             catch { }
         }
-        else
         {
             try
             {

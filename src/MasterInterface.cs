@@ -58,14 +58,14 @@ public static class MasterInterface
 
     private static void UdpClient_onReceive(byte[] message, string host, int rport, int lport)
     {
-        string text = Encoding.ASCII.GetString(message);
+        string text = Encoding.UTF8.GetString(message);
         try
         {
             SlaveCommand command = null;
             command = JsonConvert.DeserializeObject<SlaveCommand>(text);
             if (onCommand != null)
             {
-                onCommand(command, host, rport, server_port);
+                onCommand(command, host, rport, lport);
             }
         }
         catch { }

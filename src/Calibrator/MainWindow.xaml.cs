@@ -454,6 +454,8 @@ namespace Calibrator
                 model.Axes[1].Maximum = 15000;
 
 
+                // The previous device's plot view goes, so only one plot is shown.
+                PlotGrid.Children.Clear();
                 PlotGrid.Children.Add(plotView);
 
                 // Rebound on every call because pltr is a new object. OneWay: values flow from the

@@ -50,6 +50,7 @@ public static class DB
                 {
                     Log("Database query: " + query);
                     Log("Error: " + ex.Message);
+                    res = -1;
                 }
             }
         }

@@ -436,7 +436,6 @@ namespace Calibrator
         private static void CheckDeviceHttp(object source, System.Timers.ElapsedEventArgs e)
         {
             CheckDeviceHttpTimer.Interval = 10000;
-            HttpClient client = new HttpClient();
             foreach (var lineDiagnostic in daignosticStatus.lines)
             {
                 foreach (var deviceDiagnostic in lineDiagnostic.devices)
@@ -458,7 +457,6 @@ namespace Calibrator
             var base64EncodedPassword = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(userNamePasword));
             HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Get, URI);
             message.Headers.Authorization = new AuthenticationHeaderValue("Basic", base64EncodedPassword);
-            HttpClient client = new HttpClient();
             HttpResponseMessage response;
             try
             {

@@ -125,11 +125,11 @@ namespace Calibrator
 
                         if(devices_data[device_i].dataformat == DATAFORMATS.normal.ToString())
                         {
-                            dataformat_num = 0;
+                            dataformat_num = (int)DATAFORMATS.normal;
                         }
                         else if (devices_data[device_i].dataformat == DATAFORMATS.fast_1ch.ToString())
                         {
-                            dataformat_num = 1;
+                            dataformat_num = (int)DATAFORMATS.fast_1ch;
                         }
                         else if (devices_data[device_i].dataformat == null)
                         {
@@ -275,7 +275,7 @@ namespace Calibrator
 
             // fast_1ch keeps only the first sensor. Switching back to normal pads again with
             // disabled defaults, so the old settings of channels 1–3 are not restored.
-            if (dataformat_num == 1)
+            if (dataformat_num == (int)DATAFORMATS.fast_1ch)
                 if (side.sensors.Count() > 1)
                     side.sensors.RemoveRange(1, sensor_count - 1);
 
@@ -284,7 +284,7 @@ namespace Calibrator
                 bool channel_enable = true;
                 // In fast_1ch only channel 0 gets a settings panel. Channels 1–3 are left as empty
                 // panels.
-                if (dataformat_num == 1)
+                if (dataformat_num == (int)DATAFORMATS.fast_1ch)
                     if (channel_i > 0) channel_enable = false;
 
                 StackPanel SensorSetting = FindElementByName<StackPanel>((StackPanel)parent, "SensorSetting" + channel_i.ToString());

@@ -485,7 +485,7 @@ namespace Calibrator
         {
             // The history slot comes from the port offset, not the device id. That offset times 4
             // plus the channel must stay below the array size set from the largest id.
-            int _device_num = _device_port - 7126;
+            int _device_num = _device_port - ScalesConfigLoader.PORT_BASE;
             DeviceDiagnostics deviceDiagnostics = GetDeviceDiagnosticsByPort(_device_port);
             if (deviceDiagnostics != null)
             {

@@ -176,7 +176,7 @@ namespace Calibrator
             ushort.TryParse(scalesData.id, out Imei);
             // Diagnostic gets the shifted id; the display checks compare against the unshifted
             // Imei.
-            ushort id = (ushort)(Imei + 7126);
+            ushort id = (ushort)(Imei + ScalesConfigLoader.PORT_BASE);
             Diagnostic.UpdateDeviceActive(id);
 
 

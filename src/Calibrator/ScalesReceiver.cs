@@ -132,7 +132,7 @@ namespace Calibrator
                 if (hash == msg.Ending)//if CRC ok - message content validated
                 {
                     datas.Add(msg);
-                    pos += 12; //next portion
+                    pos += DATA_BYTES_COUNT_UDP_Single; //next portion
                     Counter++;
                     // Adds the headers skipped since the previous message. The sender's 8-bit
                     // header wraps at 256, so headers 255 then 2 add 2.
@@ -185,7 +185,7 @@ namespace Calibrator
                 if (hash == msg.Ending)//if CRC ok - message content validated
                 {
                     datas.Add(msg);
-                    pos += 5; //next portion
+                    pos += DATA_BYTES_COUNT_UDP_Single_1D; //next portion
                     Counter++;
                     
                     if (prevDataHeader < 0)

@@ -149,8 +149,8 @@ namespace Calibrator
 
             foreach (var line in System.IO.File.ReadLines(signFileName))
             {
-                byte[] Data2 = System.Convert.FromBase64String(line);
-                arrLines.Add(Data2);
+                byte[] lineData = System.Convert.FromBase64String(line);
+                arrLines.Add(lineData);
             }
 
             if (arrLines.Count() != 3)

@@ -264,20 +264,20 @@ namespace Calibrator
             element.SetBinding(dp, b);
         }
 
-        public static void LoadChannelData(DeviceConfig side, object parent, int dataformat_num)
+        public static void LoadChannelData(DeviceConfig device, object parent, int dataformat_num)
         {
             // Every device is padded to four sensors, and each new entry gets its channel number
             // and enabled = false. For example, with 2 sensors, channels 2 and 3 are added.
             int sensor_count = 4;
-            if (side.sensors.Count() < sensor_count)
-                for (int channel_i = side.sensors.Count(); channel_i < sensor_count; channel_i++)
-                    side.sensors.Add(new SensorConfig { channel = (ushort)channel_i, enabled = false });
+            if (device.sensors.Count() < sensor_count)
+                for (int channel_i = device.sensors.Count(); channel_i < sensor_count; channel_i++)
+                    device.sensors.Add(new SensorConfig { channel = (ushort)channel_i, enabled = false });
 
             // fast_1ch keeps only the first sensor. Switching back to normal pads again with
             // disabled defaults, so the old settings of channels 1–3 are not restored.
             if (dataformat_num == (int)DATAFORMATS.fast_1ch)
-                if (side.sensors.Count() > 1)
-                    side.sensors.RemoveRange(1, sensor_count - 1);
+                if (device.sensors.Count() > 1)
+                    device.sensors.RemoveRange(1, sensor_count - 1);
 
             for (int channel_i = 0; channel_i < sensor_count; channel_i++)
             {
@@ -303,13 +303,13 @@ namespace Calibrator
                         CheckBox SensorEnabled = FindElementByName<CheckBox>(SensorSettingsItem, "SensorEnabled");
                         // Binds to the sensor list entry at this index, so the list must hold at
                         // least channel_i + 1 items, which the padding above ensures.
-                        if (SensorEnabled != null) BindConfToField(SensorEnabled, "enabled", side.sensors[channel_i], ToggleButton.IsCheckedProperty);
+                        if (SensorEnabled != null) BindConfToField(SensorEnabled, "enabled", device.sensors[channel_i], ToggleButton.IsCheckedProperty);
                         ComboBox SensorSide = FindElementByName<ComboBox>(SensorSettingsItem, "SensorSide");
-                        if (SensorSide != null) BindConfToField(SensorSide, "side", side.sensors[channel_i], System.Windows.Controls.Primitives.Selector.SelectedIndexProperty);
+                        if (SensorSide != null) BindConfToField(SensorSide, "side", device.sensors[channel_i], System.Windows.Controls.Primitives.Selector.SelectedIndexProperty);
                         TextBox SensorCoeff = FindElementByName<TextBox>(SensorSettingsItem, "SensorCoeff");
-                        if (SensorCoeff != null) BindConfToField(SensorCoeff, "coeff", side.sensors[channel_i], TextBox.TextProperty);
+                        if (SensorCoeff != null) BindConfToField(SensorCoeff, "coeff", device.sensors[channel_i], TextBox.TextProperty);
                         TextBox SensorVelCoeff = FindElementByName<TextBox>(SensorSettingsItem, "SensorVelCoeff");
-                        if (SensorVelCoeff != null) BindConfToField(SensorVelCoeff, "vel_coeff", side.sensors[channel_i], TextBox.TextProperty);
+                        if (SensorVelCoeff != null) BindConfToField(SensorVelCoeff, "vel_coeff", device.sensors[channel_i], TextBox.TextProperty);
                     }
                 }
             }

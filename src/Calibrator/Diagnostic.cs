@@ -83,7 +83,7 @@ namespace Calibrator
         /// Number of most recent readings kept per channel for the validity check.
         /// </summary>
         private static int DataLimit = 50;
-        public static ScalesDiagnostics daignosticStatus = new ScalesDiagnostics();
+        public static ScalesDiagnostics diagnosticStatus = new ScalesDiagnostics();
         public static Ping ping = new Ping();
         private static readonly HttpClient client = new HttpClient();
         public static MainWindow mainWindow = null;
@@ -134,7 +134,7 @@ namespace Calibrator
         public static void InitDiagnosticStatus(ScalesConfigLoader.ScalesConfig config)
         {
             int maxId = 0;
-            daignosticStatus = new ScalesDiagnostics();
+            diagnosticStatus = new ScalesDiagnostics();
             foreach (var line in config.lines)
             {
                 LineDiagnostics lineDiagnostics = new LineDiagnostics();
@@ -170,7 +170,7 @@ namespace Calibrator
                     side++;
                     lineDiagnostics.devices.Add(deviceDiagnostics);
                 }
-                daignosticStatus.lines.Add(lineDiagnostics);
+                diagnosticStatus.lines.Add(lineDiagnostics);
             }
             // Four history slots per device id, one for each channel. Example: with ids up to 3
             // there are 16 slots.
@@ -184,7 +184,7 @@ namespace Calibrator
         private static void DiagnosticWriter(object source, System.Timers.ElapsedEventArgs e)
         {
             DiagnosticWriterTimer.Interval = 5000;
-            if (daignosticStatus == null)
+            if (diagnosticStatus == null)
                 return;
             if (mainWindow == null)
                 return;
@@ -211,7 +211,7 @@ namespace Calibrator
                 }
                 diagStackPanel.Children.Clear();
                 diagnosticText.Text = "";
-                foreach (var lineDiagnostic in daignosticStatus.lines)
+                foreach (var lineDiagnostic in diagnosticStatus.lines)
                 {
                     if (lineDiagnostic.enabled)
                     {
@@ -409,7 +409,7 @@ namespace Calibrator
         private static void CheckDevicePing(object source, System.Timers.ElapsedEventArgs e)
         {
             CheckDevicePingTimer.Interval = 10000;
-            foreach (var lineDiagnostic in daignosticStatus.lines)
+            foreach (var lineDiagnostic in diagnosticStatus.lines)
             {
                 foreach (var deviceDiagnostic in lineDiagnostic.devices)
                 {
@@ -436,7 +436,7 @@ namespace Calibrator
         private static void CheckDeviceHttp(object source, System.Timers.ElapsedEventArgs e)
         {
             CheckDeviceHttpTimer.Interval = 10000;
-            foreach (var lineDiagnostic in daignosticStatus.lines)
+            foreach (var lineDiagnostic in diagnosticStatus.lines)
             {
                 foreach (var deviceDiagnostic in lineDiagnostic.devices)
                 {
@@ -588,7 +588,7 @@ namespace Calibrator
         /// </summary>
         public static DeviceDiagnostics GetDeviceDiagnosticsByPort(ushort _device_port)
         {
-            foreach (var lineDiagnostic in daignosticStatus.lines)
+            foreach (var lineDiagnostic in diagnosticStatus.lines)
             {
                 foreach (var deviceDiagnostic in lineDiagnostic.devices)
                 {

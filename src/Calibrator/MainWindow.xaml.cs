@@ -127,7 +127,7 @@ namespace Calibrator
 
             // Foreground thread, so it keeps the process alive until the exit handler sets
             // exitSystem. Each pass sends a status heartbeat and a UI notice.
-            Thread k = new Thread(() =>
+            Thread heartbeat = new Thread(() =>
             {
                 while (!exitSystem)
                 {
@@ -158,7 +158,7 @@ namespace Calibrator
                 }
             });
 
-            k.Start();
+            heartbeat.Start();
             splash.Close();
         }
 
@@ -720,11 +720,11 @@ namespace Calibrator
 
         private void btnValidateConf_Click(object sender, RoutedEventArgs e)
         {
-            String errormsg = "";
-            // errormsg is shown on success too, as extra detail.
-            if (Certificates.VerifySign(ScalesConfigLoader.Filename, ref errormsg) == true)
+            String auth = "";
+            // The signer's auth line is shown on success, as extra detail.
+            if (Certificates.VerifySign(ScalesConfigLoader.Filename, ref auth) == true)
             {
-                confStatus.Text = "Подпись верна: " + errormsg;
+                confStatus.Text = "Подпись верна: " + auth;
             }
             else
             {

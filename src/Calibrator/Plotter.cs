@@ -172,25 +172,25 @@ namespace Calibrator
         }
         void doPlot(ScalesDebugData scalesData)
         {
-            ushort Imei = 254;
-            ushort.TryParse(scalesData.id, out Imei);
-            // Diagnostic gets the shifted id; the display checks compare against the unshifted
-            // Imei.
-            ushort id = (ushort)(Imei + ScalesConfigLoader.PORT_BASE);
-            Diagnostic.UpdateDeviceActive(id);
+            ushort deviceId = 254;
+            ushort.TryParse(scalesData.id, out deviceId);
+            // Diagnostic gets the device's port; the display checks compare against the device
+            // id.
+            ushort devicePort = (ushort)(deviceId + ScalesConfigLoader.PORT_BASE);
+            Diagnostic.UpdateDeviceActive(devicePort);
 
 
 
             // Time in seconds since the selected device's first sample. At 100 Hz, counter 5025
             // gives 50.25; firstInterval truncates that to 50, so x starts at 0.25.
             interval = (float)scalesData.counter / freq;
-            if(firstInterval == 0 && (CurrentDevice != null) && (CurrentDevice.id == Imei))
+            if(firstInterval == 0 && (CurrentDevice != null) && (CurrentDevice.id == deviceId))
             {
                 firstInterval = (long)interval;
             }
             interval -= firstInterval;
 
-            if ((CurrentDevice != null) && (CurrentDevice.id == Imei))
+            if ((CurrentDevice != null) && (CurrentDevice.id == deviceId))
             {
                 Temp = (scalesData.data.temp[0] / 10.0).ToString() + "° C";
             }
@@ -206,11 +206,11 @@ namespace Calibrator
                 // missing field or array makes this throw, and only the string overload of
                 // PlotUpdate catches that.
                 int data_orig = ((int[])scalesData.data.GetType().GetField("w" + gr.ToString())?.GetValue(scalesData.data))[0];
-                Diagnostic.UpdateSensorDataValid(id, gr, data_orig);
+                Diagnostic.UpdateSensorDataValid(devicePort, gr, data_orig);
 
                 // Other devices' samples only feed the diagnostics below, and stay out of the
                 // averaging and the redraw timing of the selected device.
-                if ((CurrentDevice == null) || (CurrentDevice.id != Imei))
+                if ((CurrentDevice == null) || (CurrentDevice.id != deviceId))
                 {
                     data_new[gr] = data_orig / data_decimation * data_decimation;
                 }
@@ -246,15 +246,15 @@ namespace Calibrator
                 {
                     // Only the selected device's enabled channels are plotted, while diagnostics
                     // cover every device.
-                    if ((CurrentDevice != null) && (CurrentDevice.id == Imei))
+                    if ((CurrentDevice != null) && (CurrentDevice.id == deviceId))
                         if (((gr == 0) && v0_plot) || ((gr == 1) && v1_plot) || ((gr == 2) && v2_plot) || ((gr == 3) && v3_plot))
                             lines[gr].Points.Add(new DataPoint(interval, data_new[gr]));                        
                     
                     gotNonZero[gr] = true;
-                    Diagnostic.UpdateSensorActive(id, gr);
+                    Diagnostic.UpdateSensorActive(devicePort, gr);
                 }
             }
-            if ((CurrentDevice == null) || (CurrentDevice.id != Imei))
+            if ((CurrentDevice == null) || (CurrentDevice.id != deviceId))
                 return;
 
 

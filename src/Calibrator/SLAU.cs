@@ -13,34 +13,32 @@ namespace Calibrator
         /// </summary>
         public static void Gauss(double[,] free, double[,] matrix, int n, int m)
         {
-            double[,] matrixx = new double[n, m];
-            double[,] freee = new double[n, 1];
-            matrixx = (double[,])matrix.Clone();
-            freee = (double[,])free.Clone();
+            double[,] matrixCopy = (double[,])matrix.Clone();
+            double[,] freeCopy = (double[,])free.Clone();
             for (int k = 0; k < n - 1; k++)
             {
                 for (int i = k + 1; i < n; i++)
                 {
-                    double multipl = matrixx[i, k] / matrixx[k, k];
+                    double multiplier = matrixCopy[i, k] / matrixCopy[k, k];
                     for (int j = k; j < n; j++)
                     {
-                        matrixx[i, j] -= matrixx[k, j] * multipl;
+                        matrixCopy[i, j] -= matrixCopy[k, j] * multiplier;
                     }
-                    freee[i, 0] -= freee[k, 0] * multipl;
+                    freeCopy[i, 0] -= freeCopy[k, 0] * multiplier;
                 }
             }
             double[] x = new double[n];
             // x is filled from the last unknown backwards: x[0] holds the solution for row n-1,
             // so unknown k is x[n - 1 - k].
-            x[0] = freee[n - 1, 0] / matrixx[n - 1, m - 1];
+            x[0] = freeCopy[n - 1, 0] / matrixCopy[n - 1, m - 1];
             for (int i = 1, j = n - 2; i < n && j >= 0; i++, j--)
             {
-                x[i] = freee[j, 0];
+                x[i] = freeCopy[j, 0];
                 for (int k = n - 1; k != j; k--)
                 {
-                    x[i] += (matrixx[j, k] * -1) * x[n - 1 - k];
+                    x[i] += (matrixCopy[j, k] * -1) * x[n - 1 - k];
                 }
-                x[i] /= matrixx[j, j];
+                x[i] /= matrixCopy[j, j];
             }
             for (int i = n-1; i >= 0; i--)
             {

@@ -21,19 +21,19 @@ namespace Calibrator
          /// every device and every parsed message.
          /// </summary>
          public const ushort PORT_BASE = 7126;
-        private static string __filename = "..\\configs\\scales.json.conf";
+        private static string filename = "..\\configs\\scales.json.conf";
         public static string Filename
         {
             get
             {
-                return __filename;
+                return filename;
             }
 
             // Setting the name also mirrors it into every open MainWindow's text editor, so it
             // must be set on the UI thread.
             set
             {
-                __filename = value;
+                filename = value;
                 foreach (Window window in App.Current.Windows)
                 {
                     if (window.GetType() == typeof(MainWindow))
@@ -80,10 +80,10 @@ namespace Calibrator
                 config = new ScalesConfigLoader.ScalesConfig();
             }
 
-            if (!File.Exists(__filename))
+            if (!File.Exists(filename))
                 return false;
 
-            var scales_conf_txt = File.ReadAllText(__filename);
+            var scales_conf_txt = File.ReadAllText(filename);
 
             try
             {

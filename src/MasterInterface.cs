@@ -61,8 +61,7 @@ public static class MasterInterface
         string text = Encoding.UTF8.GetString(message);
         try
         {
-            SlaveCommand command = null;
-            command = JsonConvert.DeserializeObject<SlaveCommand>(text);
+            SlaveCommand command = JsonConvert.DeserializeObject<SlaveCommand>(text);
             if (onCommand != null)
             {
                 onCommand(command, host, rport, lport);

@@ -219,26 +219,26 @@ namespace Calibrator
                         var lineDiagnosticGridClone = (Grid)XamlReader.Load(XmlReader.Create(new StringReader(xamlString)));
 
 
-                        TextBlock linediagGridHeaderClone = (TextBlock)ConfigPage.FindElementByName<TextBlock>(lineDiagnosticGridClone, "LineDiagHeader");
+                        TextBlock linediagGridHeaderClone = ConfigPage.FindElementByName<TextBlock>(lineDiagnosticGridClone, "LineDiagHeader");
                         if (linediagGridHeaderClone != null)
                         {
                             linediagGridHeaderClone.Text = "Линия " + line_id.ToString() + "";
                         }
 
-                        Canvas lineDiagCanvasClone = (Canvas)ConfigPage.FindElementByName<Canvas>(lineDiagnosticGridClone, "LineCanvas");
+                        Canvas lineDiagCanvasClone = ConfigPage.FindElementByName<Canvas>(lineDiagnosticGridClone, "LineCanvas");
 
                         Image[] Shadow = new Image[2];
                         for (int i = 0; i < 2; i++)
-                            Shadow[i] = (Image)ConfigPage.FindElementByName<Image>(lineDiagCanvasClone, "Shadow" + i.ToString());
+                            Shadow[i] = ConfigPage.FindElementByName<Image>(lineDiagCanvasClone, "Shadow" + i.ToString());
                         Image[] FastShadow = new Image[2];
                         for (int i = 0; i < 2; i++)
                         {
-                            FastShadow[i] = (Image)ConfigPage.FindElementByName<Image>(lineDiagCanvasClone, "FastShadow" + i.ToString());
+                            FastShadow[i] = ConfigPage.FindElementByName<Image>(lineDiagCanvasClone, "FastShadow" + i.ToString());
                             FastShadow[i].Visibility = Visibility.Hidden;
                         }
                         TextBlock[] description = new TextBlock[2];
                         for (int i = 0; i < 2; i++)
-                            description[i] = (TextBlock)ConfigPage.FindElementByName<TextBlock>(lineDiagnosticGridClone, "Description" + i.ToString());
+                            description[i] = ConfigPage.FindElementByName<TextBlock>(lineDiagnosticGridClone, "Description" + i.ToString());
                         diagStackPanel.Children.Add(lineDiagnosticGridClone);
 
                         // Counts the devices, so it equals the side index (0 or 1) and picks the

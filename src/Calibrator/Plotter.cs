@@ -183,7 +183,7 @@ namespace Calibrator
 
             // Time in seconds since the selected device's first sample. At 100 Hz, counter 5025
             // gives 50.25; firstInterval truncates that to 50, so x starts at 0.25.
-            interval = (float)scalesData.counter / freq;
+            interval = scalesData.counter / freq;
             if(firstInterval == 0 && (CurrentDevice != null) && (CurrentDevice.id == deviceId))
             {
                 firstInterval = (long)interval;

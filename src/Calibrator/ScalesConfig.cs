@@ -76,7 +76,6 @@ namespace Calibrator
 
             if (config != null)
             {
-                config = null;
                 config = new ScalesConfigLoader.ScalesConfig();
             }
 
@@ -90,9 +89,9 @@ namespace Calibrator
                 
                 config = JsonConvert.DeserializeObject<ScalesConfigLoader.ScalesConfig>(scales_conf_txt);
             }
-            catch (Exception eee)
+            catch (Exception e)
             {
-                Log.Show("ScalesConfigStruct deserialize error: " + eee.ToString());
+                Log.Show("ScalesConfigStruct deserialize error: " + e.ToString());
                 return false;
             }
             // An empty file or a JSON null parses to no configuration at all.
@@ -212,7 +211,6 @@ namespace Calibrator
                     // when several devices share an id, the last one found in line order wins.
                     if (device.enabled && (device.port != 0) && (device.id == _id))
                     {
-                        config = new ScalesConfigLoader.DeviceConfig();
                         config = device;
                         break;
 

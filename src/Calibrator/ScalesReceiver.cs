@@ -61,9 +61,9 @@ namespace Calibrator
                 Log.Show("Create reciever on port " + _port.ToString());
 
             }
-            catch (Exception eee)
+            catch (Exception e)
             {
-                Log.Show("Error: port " + _port.ToString() + " is busy.\n"+eee.Message);
+                Log.Show("Error: port " + _port.ToString() + " is busy.\n"+e.Message);
             }
             
           
@@ -127,7 +127,7 @@ namespace Calibrator
                 msg.Ending = bytes[11 + pos];
 
 
-                byte hash = getHash(bytes, pos, 11); ;
+                byte hash = getHash(bytes, pos, 11);
                 
                 if (hash == msg.Ending)//if CRC ok - message content validated
                 {
@@ -180,7 +180,7 @@ namespace Calibrator
                 msg.Temp = bytes[3 + pos];
                 msg.Ending = bytes[4 + pos];
 
-                byte hash = getHash(bytes, pos, 4); ;
+                byte hash = getHash(bytes, pos, 4);
 
                 if (hash == msg.Ending)//if CRC ok - message content validated
                 {
@@ -310,9 +310,9 @@ namespace Calibrator
                 }
 
             }
-            catch (Exception ee)
+            catch (Exception e)
             {
-                Log.Show("reciever_parcseMsg error: " + ee.Message);
+                Log.Show("reciever_parcseMsg error: " + e.Message);
             }
         }
 
@@ -333,12 +333,12 @@ namespace Calibrator
 
                 // A reading of 0 divides by zero. A reading of 1023 or more makes val zero or
                 // negative, and the logarithm then fails or gives NaN.
-                double val = (1023.0 / (double)t) - 1.0;
+                double val = (1023.0 / t) - 1.0;
                 val = Rt0 / val; //R
                 double vol = val / R0;
                 vol = Math.Log(vol);
                 vol = vol / b; //1/T0
-                vol = vol + (1 / (double)(t0 + 273.15));
+                vol = vol + (1 / (t0 + 273.15));
                 vol = 1 / vol;
                 vol = vol - 273.15;
                 if (!Double.IsNaN(vol))

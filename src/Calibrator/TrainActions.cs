@@ -74,7 +74,6 @@ namespace Calibrator
                 item.BeginTimestampString = Common.MakeTimeString(item.BeginTimestamp,":")+" "+Common.MakeDateString(item.BeginTimestamp,".", false);
                 item.TrainNumber = tr_trainnumber;
                 item.TrainIndex = tr_trainindex;
-                item.TrainIndex = tr_trainindex;
                 item.CarriagesCount = carriagesCount;
                 
                 items.Add(item);
